@@ -7,11 +7,9 @@ using System.Text;
 using Regent.DB;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
-using RegentLibDB.WebService;
 using Torvoza.Eip.DAL.Controls;
 using Newtonsoft.Json;
 using RestSharp;
-using RegentLibDB.Interface;
 using Torvoza.Common.Dal;
 
 
