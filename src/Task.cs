@@ -1625,11 +1625,6 @@ namespace Torvoza.Central
                         tableName = "Payment";
                         noName = "Payment_No";
                     }
-                    if (ModuleID.ToLower() == "cpayment" && CentralID.ToLower() == "returnreceipt")
-                    {
-                        tableName = "PdStock";
-                        noName = "PdStockID";
-                    }
                     if (ModuleID.ToLower() == "crecive" && CentralID.ToLower() == "channelreceipt")
                     {
                         tableName = "ShopTin";

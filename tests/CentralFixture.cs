@@ -9,14 +9,19 @@ using Xunit;
 namespace Torvoza.Central.Tests
 {
     /// <summary>
-    /// One stand-in database made from sql/schema.sql, shared by every test of the collection: the
+    /// One stand-in database made from sql/schema.sql, with the central options, shared by every test of the collection: the
     /// tests run one at a time, and each uses its own module IDs and rows.
     /// </summary>
     public class CentralFixture
     {
+        public const string AppKey = "app-key-1";
+        public const string AppSecret = "app-secret-1";
+
         public CentralFixture()
         {
             Run(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
+            Run("INSERT INTO SystemOption(Name, Data) VALUES ('CentralApiAddress', 'http://127.0.0.1:8000'), ('CentralAppKey', @p0), ('CentralAppSecret', @p1), ('CentralAllowPost', '1')",
+                AppKey, AppSecret);
         }
 
         public static void Run(string sql, params object[] values)
