@@ -3,14 +3,16 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using Microsoft.Practices.EnterpriseLibrary.Data;
+using Stubs;
 using Torvoza.Core;
 using Xunit;
 
 namespace Torvoza.Central.Tests
 {
     /// <summary>
-    /// One stand-in database made from sql/schema.sql, with the central options, shared by every test of the collection: the
-    /// tests run one at a time, and each uses its own module IDs and rows.
+    /// One stand-in database made from sql/schema.sql, with the central options, and the
+    /// central-platform stand-in, shared by every test of the collection: the tests run one at a
+    /// time, and each uses its own module IDs and rows.
     /// </summary>
     public class CentralFixture
     {
@@ -20,9 +22,17 @@ namespace Torvoza.Central.Tests
         public CentralFixture()
         {
             Run(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
-            Run("INSERT INTO SystemOption(Name, Data) VALUES ('CentralApiAddress', 'http://127.0.0.1:8000'), ('CentralAppKey', @p0), ('CentralAppSecret', @p1), ('CentralAllowPost', '1')",
-                AppKey, AppSecret);
+            Run("INSERT INTO SystemOption(Name, Data) VALUES ('CentralApiAddress', @p0), ('CentralAppKey', @p1), ('CentralAppSecret', @p2), ('CentralAllowPost', '1')",
+                CentralPlatformStandIn.Address, AppKey, AppSecret);
+            Platform = new CentralPlatformStandIn(AppKey, AppSecret);
+            Platform.RegisterApplication("App One", AppKey);
+            Platform.RegisterApplication("App One", AppKey);
+            Platform.RegisterApplication("App Two", AppKey);
+            Platform.RegisterApplication("Other App", "app-key-2");
+            Platform.Start();
         }
+
+        public CentralPlatformStandIn Platform { get; private set; }
 
         public static void Run(string sql, params object[] values)
         {
