@@ -140,7 +140,7 @@ namespace Stubs
     }
 
     /// <summary>Rewrites the T-SQL the library sends into SQLite's dialect.</summary>
-    public static class TSql
+    internal static class TSql
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private static readonly HashSet<string> StatementStarts = new HashSet<string> { "SELECT", "INSERT", "DELETE", "UPDATE", "CREATE", "DROP", "WITH" };
