@@ -195,11 +195,19 @@ namespace Torvoza.Central.Tests
             CentralFixture.Enable("mdetw", "cdetw", "Post", "appdetw", "kdetw");
             CentralFixture.Run(AddConditionSet, "mdetw", 1, "warehouse", "Warehouse", "Warehouse_No");
             CentralFixture.Run(AddCondition, "mdetw", "cdetw", "appdetw", 1, "WareGroup", "[空]");
-            CentralFixture.Run("INSERT INTO Warehouse(Warehouse_No, WareGroup) VALUES ('W1', NULL), ('W2', ''), ('W3', 'G1')");
+            CentralFixture.Enable("mdetw", "cdetw4", "Post", "appdetw", "kdetw");
+            CentralFixture.Run(AddCondition, "mdetw", "cdetw4", "appdetw", 1, "WareGroup", "G1");
+            CentralFixture.Run(AddCondition, "mdetw", "cdetw4", "appdetw", 1, "WareGroup", "[空]");
+            CentralFixture.Run("INSERT INTO Warehouse(Warehouse_No, WareGroup) VALUES ('W1', NULL), ('W2', ''), ('W3', 'G1'), ('W4', 'G2')");
 
             Assert.Single(Task.GetCentralDetail("cdetw", "post", "", "W1", "").AsEnumerable());
             Assert.Single(Task.GetCentralDetail("cdetw", "post", "", "W2", "").AsEnumerable());
             Assert.Empty(Task.GetCentralDetail("cdetw", "post", "", "W3", "").Rows);
+            foreach (string warehouse in new[] { "W1", "W2", "W3" })
+            {
+                Assert.Single(Task.GetCentralDetail("cdetw4", "post", "", warehouse, "").AsEnumerable());
+            }
+            Assert.Empty(Task.GetCentralDetail("cdetw4", "post", "", "W4", "").Rows);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Torvoza.Eip.DAL.Controls
     /// Builds a permission table: the keys of the rows of a master table that meet every condition
     /// of a DataSet made by CentralCommon.ConvertDataSet. ConditionType 1: the column equals Data,
     /// where " [空]" means empty or NULL. ConditionType 4: the column is one of the values in table
-    /// "&lt;table 0 name&gt;$&lt;id in lower case&gt;$". The user row (ConditionType 0) with no user number
+    /// "&lt;table 0 name&gt;$&lt;id in lower case&gt;$", where a " [空]" value also admits empty or NULL. The user row (ConditionType 0) with no user number
     /// restricts nothing.
     /// </summary>
     internal static class CustomRight
@@ -45,11 +45,20 @@ namespace Torvoza.Eip.DAL.Controls
                             break;
                         case 4:
                             List<string> values = new List<string>();
+                            string target = column;
                             foreach (DataRow value in dsCondition.Tables[conditions.TableName + "$" + id.ToLower() + "$"].Rows)
                             {
-                                values.Add(AddValue(db, cmd, value[0]));
+                                if (value[0].ToString() == " [空]")
+                                {
+                                    target = "ISNULL(" + column + ", '')";
+                                    values.Add("''");
+                                }
+                                else
+                                {
+                                    values.Add(AddValue(db, cmd, value[0]));
+                                }
                             }
-                            sql.AppendLine("AND " + column + " IN (" + string.Join(", ", values) + ")");
+                            sql.AppendLine("AND " + target + " IN (" + string.Join(", ", values) + ")");
                             break;
                     }
                 }
