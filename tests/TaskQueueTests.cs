@@ -195,7 +195,7 @@ namespace Torvoza.Central.Tests
             CentralFixture.Enable("mdetw", "cdetw", "Post", "appdetw", "kdetw");
             CentralFixture.Run(AddConditionSet, "mdetw", 1, "warehouse", "Warehouse", "Warehouse_No");
             CentralFixture.Run(AddCondition, "mdetw", "cdetw", "appdetw", 1, "WareGroup", "[空]");
-            CentralFixture.Enable("mdetw", "cdetw4", "Post", "appdetw", "kdetw");
+            CentralFixture.Run("INSERT INTO CentralActionSettingEnable(ModuleID, CentralID, Action, TargetApp, Enable) VALUES ('mdetw', 'cdetw4', 'Post', 'appdetw', 1)");
             CentralFixture.Run(AddCondition, "mdetw", "cdetw4", "appdetw", 1, "WareGroup", "G1");
             CentralFixture.Run(AddCondition, "mdetw", "cdetw4", "appdetw", 1, "WareGroup", "[空]");
             CentralFixture.Run("INSERT INTO Warehouse(Warehouse_No, WareGroup) VALUES ('W1', NULL), ('W2', ''), ('W3', 'G1'), ('W4', 'G2')");
