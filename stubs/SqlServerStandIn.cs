@@ -11,7 +11,7 @@ using Mono.Data.Sqlite;
 
 namespace Stubs
 {
-    /// <summary>Registered in App.config under SQL Server's invariant name.</summary>
+    /// <summary>Registered in App.config under the invariant name "Stubs.SqlServer".</summary>
     public sealed class SqlServerFactory : DbProviderFactory
     {
         public static readonly SqlServerFactory Instance = new SqlServerFactory();

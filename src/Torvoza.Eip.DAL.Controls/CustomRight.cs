@@ -12,8 +12,8 @@ namespace Torvoza.Eip.DAL.Controls
     /// Builds a permission table: the keys of the rows of a master table that meet every condition
     /// of a DataSet made by CentralCommon.ConvertDataSet. ConditionType 1: the column equals Data,
     /// where " [空]" means empty or NULL. ConditionType 4: the column is one of the values in table
-    /// "&lt;table 0 name&gt;$&lt;id in lower case&gt;$", where a " [空]" value also admits empty or NULL. The user row (ConditionType 0) with no user number
-    /// restricts nothing.
+    /// "&lt;table 0 name&gt;$&lt;id in lower case&gt;$", where a " [空]" value also admits empty or
+    /// NULL. The user row (ConditionType 0) with no user number restricts nothing.
     /// </summary>
     internal static class CustomRight
     {
