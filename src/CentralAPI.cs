@@ -142,15 +142,14 @@ namespace Torvoza.Central
                     }
                 }
 
-                // The body is built by string formatting, not by a serializer. Values are not
-                // escaped, and every value is sent as a JSON string. For example,
+                // Every value is sent as a JSON string, escaped by JsonConvert. For example,
                 // {"a":"1","b":"x"} is sent for a=1 and b=x.
                 StringBuilder paras = new StringBuilder();
                 int pi = 0;
                 foreach (string key in param.Keys)
                 {
                     if (pi > 0) paras.Append(",");
-                    paras.AppendFormat("\"{0}\":\"{1}\"", key, param[key].ToString());
+                    paras.AppendFormat("{0}:{1}", JsonConvert.ToString(key), JsonConvert.ToString(param[key].ToString()));
                     pi++;
                 }
                 string SendJson = "{" + paras.ToString() + "}";

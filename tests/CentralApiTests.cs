@@ -41,11 +41,11 @@ namespace Torvoza.Central.Tests
         public void BillOperation_SendsParametersAndHeadersWithAToken()
         {
             JObject answer = null;
-            Dictionary<string, string> param = new Dictionary<string, string> { { "billNo", "B100" }, { "qty", "2" } };
+            Dictionary<string, string> param = new Dictionary<string, string> { { "billNo", "B100" }, { "qty", "2" }, { "remark", "say \"hi\" C:\\tmp" } };
 
             Assert.Equal("0", CentralAPI.BillOperation("bill/save", Method.POST, param, ref answer));
             Assert.Equal("bill/save", (string)answer["api"]);
-            Assert.Equal(new JObject { { "billNo", "B100" }, { "qty", "2" } }, answer["body"]);
+            Assert.Equal(new JObject { { "billNo", "B100" }, { "qty", "2" }, { "remark", "say \"hi\" C:\\tmp" } }, answer["body"]);
 
             Assert.Equal("0", CentralAPI.BillOperation("bill/audit", Method.PUT, param, new Dictionary<string, string> { { "X-Operator", "u01" } }, ref answer));
             Assert.Equal("PUT", (string)answer["method"]);
