@@ -196,9 +196,8 @@ namespace Torvoza.Central
                 Newtonsoft.Json.Linq.JToken jsonArray = jasonObject["applicationList"];
                 foreach (Newtonsoft.Json.Linq.JToken jsa in jsonArray)
                 {
-                    // The name is placed unescaped into a DataTable filter expression, so an
-                    // application name containing a single quote breaks the Select.
-                    if (dt.Select("应用='" + ConvertService.ConvertToString(jsa["appName"]) + "'").Length == 0)
+                    // A single quote in the name is doubled for the DataTable filter expression.
+                    if (dt.Select("应用='" + ConvertService.ConvertToString(jsa["appName"]).Replace("'", "''") + "'").Length == 0)
                     {
                         DataRow dr = dt.NewRow();
                         dr["应用"] = ConvertService.ConvertToString(jsa["appName"]);
@@ -216,17 +215,17 @@ namespace Torvoza.Central
 
         /// <summary>
         /// Runs the task on a thread-pool thread through the delegate's BeginInvoke and returns at
-        /// once. EndInvoke is never called, so the caller never sees the result or any exception.
+        /// once. The callback's EndInvoke logs any exception; the caller never sees it.
         /// </summary>
         public static void ExecuteTask(int taskID)
         {
             ExecuteTaskDelegate InvokeSub = new ExecuteTaskDelegate(ExecuteTaskAsync);
-            InvokeSub.BeginInvoke(taskID, null, null);
+            InvokeSub.BeginInvoke(taskID, EndExecuteTask(InvokeSub.EndInvoke), null);
         }
 
         /// <summary>
         /// Errors from the request are only logged. The AppKey and AppSecret checks throw before
-        /// the try block, so those exceptions are lost in the asynchronous call.
+        /// the try block; ExecuteTask's callback logs those exceptions.
         /// </summary>
         private static void ExecuteTaskAsync(int taskID)
         {
@@ -262,8 +261,10 @@ namespace Torvoza.Central
                 string access_token = GetAccessToken();
                 if (!string.IsNullOrEmpty(access_token))
                 {
-                    ExecTask(access_token, taskID);
-                    Log.Instance.SaveLog("调用中台API完成", "任务ID:" + taskID.ToString());
+                    if (ExecTask(access_token, taskID))
+                        Log.Instance.SaveLog("调用中台API完成", "任务ID:" + taskID.ToString());
+                    else
+                        Log.Instance.SaveLog("调用中台API失败", "任务ID:" + taskID.ToString());
                 }
             }
             catch (Exception ex)
@@ -275,13 +276,31 @@ namespace Torvoza.Central
         public static void ExecuteTask(List<int> taskList)
         {
             ExecuteTaskListDelegate InvokeSub = new ExecuteTaskListDelegate(ExecuteTaskListAysnc);
-            InvokeSub.BeginInvoke(taskList, null, null);
+            InvokeSub.BeginInvoke(taskList, EndExecuteTask(InvokeSub.EndInvoke), null);
+        }
+
+        /// <summary>
+        /// The callback of the asynchronous calls: ends the call and logs the exception it threw.
+        /// </summary>
+        private static AsyncCallback EndExecuteTask(Action<IAsyncResult> endInvoke)
+        {
+            return ar =>
+            {
+                try
+                {
+                    endInvoke(ar);
+                }
+                catch (Exception ex)
+                {
+                    Log.Instance.SaveLog("调用中台API失败", ex.Message);
+                }
+            };
         }
 
         /// <summary>
         /// One token is fetched and reused for the whole list. If it is empty, every task is
-        /// skipped silently. The first failing task stops the rest of the list, and the log reports
-        /// that task's ID.
+        /// skipped silently. A task the platform refuses is logged as failed and the list goes on;
+        /// an exception stops the rest of the list, and the log reports that task's ID.
         /// </summary>
         private static void ExecuteTaskListAysnc(List<int> taskList)
         {
@@ -318,8 +337,10 @@ namespace Torvoza.Central
                     Log.Instance.SaveLog("开始调用中台API", "任务ID:" + id.ToString());
                     if (!string.IsNullOrEmpty(access_token))
                     {
-                        ExecTask(access_token, id);
-                        Log.Instance.SaveLog("调用中台API完成", "任务ID:" + id.ToString());
+                        if (ExecTask(access_token, id))
+                            Log.Instance.SaveLog("调用中台API完成", "任务ID:" + id.ToString());
+                        else
+                            Log.Instance.SaveLog("调用中台API失败", "任务ID:" + id.ToString());
                     }
                 }
             }
