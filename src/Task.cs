@@ -1249,7 +1249,8 @@ namespace Torvoza.Central
             catch (Exception Exp)
             {
                 // Wrapping the exception keeps the original as the InnerException. The reader is
-                // not closed on this path.
+                // closed on this path too.
+                dataReader.Close();
                 throw new Exception(Exp.Message, Exp);
             }
         }
