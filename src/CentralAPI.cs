@@ -183,7 +183,7 @@ namespace Torvoza.Central
             dt.Columns.Add("AppKey", typeof(string));
             dt.Columns.Add("默认", typeof(bool));
             ds.Tables.Add(dt);
-            string param = "{\"appKey\":\"" + GetOptions("CentralAppKey") + "\"}";
+            string param = "{\"appKey\":" + JsonConvert.ToString(GetOptions("CentralAppKey")) + "}";
             var client = new RestClient("http://appcenter.example:8000/admin/application/query/byAppKey");
             var request = new RestRequest(RestSharp.Method.POST);
             request.RequestFormat = RestSharp.DataFormat.Json;
