@@ -120,17 +120,16 @@ namespace Torvoza.Central
                 }
 
                 //Api路径
-                string Method = string.Empty;
                 string Resource = String.Format("/api/{0}", APIName);
                 //获取token
-                Method = GetAccessToken();
-                if (string.IsNullOrEmpty(Method)) throw new Exception("无法获取中台Token");
+                string access_token = GetAccessToken();
+                if (string.IsNullOrEmpty(access_token)) throw new Exception("无法获取中台Token");
                 //接口请求客户端
                 RestClient Client = new RestClient(BaseUrl);
                 //接口请求实例
                 RestRequest Request = new RestRequest(Resource, reauestMethod);
                 //添加头
-                Request.AddHeader("Access-Token", Method);
+                Request.AddHeader("Access-Token", access_token);
 
                 if (header != null && header.Count > 0)
                 {
@@ -190,7 +189,7 @@ namespace Torvoza.Central
             request.AddParameter("application/json; charset=utf-8", param, ParameterType.RequestBody);
             IRestResponse response = client.Execute(request);
             JObject jasonObject = (JObject)JsonConvert.DeserializeObject(response.Content);
-            Log.Instance.SaveLog("获台中台应用列表:", response.Content.ToString());
+            Log.Instance.SaveLog("获台中台应用列表:", response.Content);
             if (ConvertService.ConvertToString(jasonObject["code"]) == "0" && ConvertService.ConvertToString(jasonObject["message"]).ToUpper() == "OK")
             {
                 Newtonsoft.Json.Linq.JToken jsonArray = jasonObject["applicationList"];
@@ -393,7 +392,7 @@ namespace Torvoza.Central
             }
             catch (Exception ex)
             {
-                Log.Instance.SaveLog("获取中台Token失败", "错误信息:" + ex?.ToString());
+                Log.Instance.SaveLog("获取中台Token失败", "错误信息:" + ex.ToString());
                 return "";
             }
             return access_token;
@@ -459,7 +458,7 @@ namespace Torvoza.Central
             }
             catch (Exception ex)
             {
-                Log.Instance.SaveLog("执行中台任务失败", "错误信息:" + ex.Message.ToString());
+                Log.Instance.SaveLog("执行中台任务失败", "错误信息:" + ex.Message);
             }
             return sucess;
         }
