@@ -30,9 +30,8 @@ namespace Torvoza.Central
         {
             dtDetail = null;
             Log.Instance.SaveLog("数据中台", "正在检查模块 [" + ModuleID + "]是否推送中台"); 
-            Boolean bIsRegent = false;
             //如果模块ID中包含前缀标记，则认为是ERP模块ID传递进来的推送参数
-            bIsRegent = ModuleID.Contains("regent");
+            Boolean bIsRegent = ModuleID.Contains("regent");
             if (bIsRegent)
             {
                 Log.Instance.SaveLog("数据中台", "正在检查模块 [" + ModuleID + "]是ERP模块ID");
@@ -194,8 +193,7 @@ namespace Torvoza.Central
                 DbCommand cmd = db.GetSqlStringCommand(sql.ToString());
                 cmd.Connection = conn;
                 db.AddInParameter(cmd, "@TableName", DbType.AnsiString, TableName);
-                object objCount = ConvertService.ConvertToInt(cmd.ExecuteScalar());
-                bResult = Convert.ToInt16(objCount) == 1;
+                bResult = ConvertService.ConvertToInt(cmd.ExecuteScalar()) == 1;
             }
             return bResult;
         }
