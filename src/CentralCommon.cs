@@ -18,7 +18,6 @@ namespace Torvoza.Central
             // below are built from this name.
             DataTable dt = new DataTable("__" + strTableName.ToLower() + "__");
             ds.Tables.Add(dt);
-            dt = ds.Tables[0];
             dt.Columns.Add("ID", typeof(String));
             dt.Columns.Add("Caption", typeof(String));
             dt.Columns.Add("Data", typeof(String));
@@ -35,12 +34,11 @@ namespace Torvoza.Central
                 // Rows are grouped by FieldName. One row becomes an "equals" condition; several
                 // rows become an "in list" condition.
                 var groupConditionData = dtSelect.GroupBy(a => a["FieldName"].ToString());
-                DataTable dtTemp = ds.Tables[0];
                 foreach (var conditionData in groupConditionData)
                 {
                     string strCaption = GetFieldCaption(type, conditionData.Key);
                     string fieldName = GetFieldName(type, conditionData.Key);
-                    ConvertConditionTable(conditionData, strCaption, ds, dtTemp, fieldName);
+                    ConvertConditionTable(conditionData, strCaption, ds, dt, fieldName);
                 }
             }
 
