@@ -877,12 +877,10 @@ namespace Torvoza.Central
             int taskID = 0;
             if (byRowStatus)
             {
-                DataTable dtData = default(DataTable);
-
                 // Rows are queued in a fixed order: detached, then deleted, then modified, then
                 // added. Deleted rows read the key from their Original version because the current
                 // version is not accessible.
-                dtData = dt.GetChanges(DataRowState.Deleted);
+                DataTable dtData = dt.GetChanges(DataRowState.Deleted);
                 DataTable dtAdd = dt.GetChanges(DataRowState.Added);
                 DataTable dtModify = dt.GetChanges(DataRowState.Modified);
                 // GetChanges returns null when no row has the requested state, so each block logs
@@ -972,9 +970,7 @@ namespace Torvoza.Central
             int taskID = 0;
             if (byRowStatus)
             {
-                DataTable dtData = default(DataTable);
-
-                dtData = dt.GetChanges(DataRowState.Deleted);
+                DataTable dtData = dt.GetChanges(DataRowState.Deleted);
                 DataTable dtAdd = dt.GetChanges(DataRowState.Added);
                 DataTable dtModify = dt.GetChanges(DataRowState.Modified);
                 DataTable dtDetached = dt.GetChanges(DataRowState.Detached);
@@ -1153,8 +1149,7 @@ namespace Torvoza.Central
         /// <returns></returns>
         public static DataTable GetCentralInfo(DataAccess da, IDbTransaction trans, string billType, string strAction)
         {
-            var strCentralID = billType;
-            var strTargetValue = strCentralID;
+            var strTargetValue = billType;
             var sb = new StringBuilder();
 
             sb.Clear();
@@ -1345,8 +1340,7 @@ namespace Torvoza.Central
         private static DataTable GetCentralInfo(Database db, DbConnection conn, DbTransaction trans, string billType, string strAction)
         {
             var sb = new StringBuilder();
-            var strCentralID = billType;
-            var strTargetValue = strCentralID;
+            var strTargetValue = billType;
 
             sb.Clear();
             sb.AppendLine("WITH TEMP1 AS");
