@@ -350,12 +350,12 @@ namespace Torvoza.Central
             {
                 newConn.Open();
 
-                foreach (DataRow d in dtCenterInfo.Rows)
+                foreach (DataRow dr in dtCenterInfo.Rows)
                 {
-                    string moduleID = d["ModuleID"].ToString();
-                    string centralId = d["CentralID"].ToString();
-                    string action = d["Action"].ToString();
-                    string targetApp = d["TargetApp"].ToString();
+                    string moduleID = dr["ModuleID"].ToString();
+                    string centralId = dr["CentralID"].ToString();
+                    string action = dr["Action"].ToString();
+                    string targetApp = dr["TargetApp"].ToString();
                     var dtCentralActionSettingConditionSet = default(DataTable);
 
 
@@ -376,8 +376,8 @@ namespace Torvoza.Central
                     };
                     // The reader is drained and closed by ConvertDataReaderToDataTable before the
                     // next command is issued on the same connection.
-                    var ds = da.NewCommand(cmdSt, da.Connection, trans).ExecuteReader();
-                    dtCentralActionSettingConditionSet = ConvertDataReaderToDataTable(ds);
+                    var readerConditionSet = da.NewCommand(cmdSt, da.Connection, trans).ExecuteReader();
+                    dtCentralActionSettingConditionSet = ConvertDataReaderToDataTable(readerConditionSet);
                     var ifSkipUpdate = false;
                     var dtCentralActionSettingCondition = default(DataTable);
                     if (null != dtCentralActionSettingConditionSet && dtCentralActionSettingConditionSet.Rows.Count > 0)
@@ -407,8 +407,8 @@ namespace Torvoza.Central
                             CommandType = CommandType.Text,
                             Parameters = pars1
                         };
-                        var ds1 = da.NewCommand(cmdSt1, da.Connection, trans).ExecuteReader();
-                        dtCentralActionSettingCondition = ConvertDataReaderToDataTable(ds1);
+                        var readerCondition = da.NewCommand(cmdSt1, da.Connection, trans).ExecuteReader();
+                        dtCentralActionSettingCondition = ConvertDataReaderToDataTable(readerCondition);
 
                         if (null != dtCentralActionSettingCondition && dtCentralActionSettingCondition.Rows.Count > 0)
                         {
@@ -425,25 +425,25 @@ namespace Torvoza.Central
 
                                     var customRightTableName = string.Empty;
                                     var columnNameValue = string.Empty;
-                                    var ds2 = CentralCommon.ConvertDataSet(typeValue, typeValue, rows, string.Empty);
+                                    var ds = CentralCommon.ConvertDataSet(typeValue, typeValue, rows, string.Empty);
                                     switch (typeValue)
                                     {
                                         case "customer":
                                             {
                                                 columnNameValue = "Customer_ID";
-                                                customRightTableName = Customer.GetCustomerTableCustomRight(db, newConn, ds2, true, true);
+                                                customRightTableName = Customer.GetCustomerTableCustomRight(db, newConn, ds, true, true);
                                                 break;
                                             }
                                         case BILLTYPE_WAREHOUSE:
                                             {
                                                 columnNameValue = "Warehouse_No";
-                                                customRightTableName = Warehouse.GetWarehouseTableCustomRight(db, newConn, ds2, true, true);
+                                                customRightTableName = Warehouse.GetWarehouseTableCustomRight(db, newConn, ds, true, true);
                                                 break;
                                             }
                                         case "supply":
                                             {
                                                 columnNameValue = "Supply_No";
-                                                customRightTableName = Supply.GetSupplyTableCustomRight(db, newConn, ds2, true, true);
+                                                customRightTableName = Supply.GetSupplyTableCustomRight(db, newConn, ds, true, true);
                                                 break;
                                             }
                                         default:
@@ -484,7 +484,7 @@ namespace Torvoza.Central
                     if (ifSkipUpdate)
                         continue;
 
-                    var receiverAppKey = d["AppKey"].ToString();
+                    var receiverAppKey = dr["AppKey"].ToString();
                     taskValues.AppendLine(",(@Task_Type,@Target_Type" + taskTargets.Count + ", @Target_ID, @Grouping,@Receiver_App_Key" + taskTargets.Count + ")");
                     taskTargets.Add(new string[] { centralId, receiverAppKey });
                 }
@@ -1198,10 +1198,10 @@ namespace Torvoza.Central
             Torvoza.Common.Dal.Log.Instance.SaveLog("查找中台推送 ", "[" + billType + "]含事务.");
 
             IDataReader dr = da.NewCommand(cmdSt, da.Connection, trans).ExecuteReader();
-            var dt2 = ConvertDataReaderToDataTable(dr);
-            Torvoza.Common.Dal.Log.Instance.SaveLog("获取中台ID", string.Format("找到中台[{0}]个ID", dt2.Rows.Count));
+            var dt = ConvertDataReaderToDataTable(dr);
+            Torvoza.Common.Dal.Log.Instance.SaveLog("获取中台ID", string.Format("找到中台[{0}]个ID", dt.Rows.Count));
 
-            return dt2;
+            return dt;
         }
 
 
