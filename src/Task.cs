@@ -64,14 +64,14 @@ namespace Torvoza.Central
                     // unpost branch.
                     if (CheckBillTypeOnlyAction(db, conn, trans, billType))
                     {  
-                        //15[步骤一:普通单据删除时,则添加或修改任务表]
+                        //普通单据删除时,则添加或修改任务表
                         strAction = "post";
                         IsExeAction = ActionSetting.IsExecuteAction(billType, CentralActionEnum.Post);
                     }
                     else
                     {
-                        //16[步骤一:中台单据删除时,则反审任务表] 
-                        if (IsBillType(billType))//24[步骤三:如果是单据就不进行反审]
+                        //中台单据删除时,则反审任务表
+                        if (IsBillType(billType))//如果是单据就不进行反审
                         {
                             IsExeAction = false;//反审条件都是不允许
 
@@ -308,7 +308,7 @@ namespace Torvoza.Central
                     IsExeAction = ActionSetting.IsExecuteAction(billType, CentralActionEnum.Post);
                     break;
                 case "delete":
-                    //15[步骤一:普通单据删除时,则添加或修改任务表]
+                    //普通单据删除时,则添加或修改任务表
                     if (CheckBillTypeOnlyAction(da, trans, billType))
                     {
                         strAction = "post";
@@ -316,8 +316,8 @@ namespace Torvoza.Central
                     }
                     else
                     {
-                        //16[步骤一:中台单据删除时,则反审任务表] 
-                        if (IsBillType(billType))//24[步骤三:如果是单据就不进行反审]
+                        //中台单据删除时,则反审任务表
+                        if (IsBillType(billType))//如果是单据就不进行反审
                         {
                             IsExeAction = false;//反审条件都是不允许
                         }
